@@ -43,6 +43,12 @@ namespace WinStore.DesktopExtension
                 return;
             }
 
+            if (!args.Any(a => Compare(a, "/" + StringConstant.SkipSingletonKey, true) == 0))
+            {
+                SingletonApp.Run();
+                return;
+            }
+
             _instance = new DesktopExtensionContext(args);
             _instance.StartAppService();
             Application.Run(_instance);
