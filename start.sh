@@ -25,7 +25,7 @@ csharp -e 'Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsof
 [ "$1" = test ] || log=$(dotnet build "$root/stubs/StoreApp" -nologo -v q) || { echo "$log" >&2; exit 1; }
 bin="$root/stubs/StoreApp/bin/Debug/net48"
 case "$1" in
-    test) dotnet test "$root/tests" ;;
+    test) shift; dotnet test "$root/tests" "$@" ;;
     store) shift; mono "$bin/StoreApp.exe" "$@" ;;
     alone) shift; mono "$bin/WinStore.DesktopExtension.exe" "$@" ;;
     *) sed -n 3,5p "$0"; exit 2 ;;
