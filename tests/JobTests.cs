@@ -10,11 +10,13 @@ namespace WinStore.DesktopExtension.Tests
     /// <summary>
     /// One test a job of JOBS.md, each through the built extension as its user starts it.
     /// </summary>
-    public class JobTests
+    public class JobTests : IDisposable
     {
         private const string DeepLink = "ms-windows-store-deskext://completeAndroidInstall?x=1&productId=9NBLGGH4R315";
 
         private readonly Extension _extension = new();
+
+        public void Dispose() => _extension.Dispose();
 
         [Fact]
         public void Job01And02_ServesTheStoreAppUntilItClosesTheConnection()

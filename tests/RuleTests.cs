@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -6,9 +7,11 @@ namespace WinStore.DesktopExtension.Tests
     /// <summary>
     /// The rules and error paths that the jobs rest on.
     /// </summary>
-    public class RuleTests
+    public class RuleTests : IDisposable
     {
         private readonly Extension _extension = new();
+
+        public void Dispose() => _extension.Dispose();
 
         [Fact]
         public void EndsWithZeroWhenNoStoreAppAnswers()
