@@ -26,7 +26,7 @@ namespace WinStore.DesktopExtension.Tests
             {
                 Assert.Equal(true, host.Call("CheckIfProcessorCompatibleAsync", new[] { "^AMD" }, 0));
                 Assert.Equal(true, host.Call("CheckIfProcessorCompatibleAsync", new[] { "^AMD" }, 8192));
-                // The sample's 8192 KB is too small, so the cache measured on this machine decides.
+                // Where WMI reports no L3 cache, the cache measured on this machine decides.
                 _extension.Write(@"wmi/root/cimv2/win32_processor", "Name=CPU\tL3CacheSize:uint32=0\n");
                 Assert.Equal(true, host.Call("CheckIfProcessorCompatibleAsync", null, 1));
                 Assert.Equal(false, host.Call("CheckIfProcessorCompatibleAsync", null, 4000000));
