@@ -97,10 +97,9 @@ namespace WinStore.DesktopExtension
                 Log.LogException("Exception caught in when trying to get token", ex);
             }
 
-            // The whole URI is parsed as a query string, so productId is read only if it appears
-            // as a key there; otherwise it is null and the fallback page URI gets an empty product
-            // id.
-            var queryStrings = HttpUtility.ParseQueryString(amazonUri);
+            // productId comes from the URI's query; without it the fallback page URI gets an empty
+            // product id.
+            var queryStrings = HttpUtility.ParseQueryString(new Uri(amazonUri).Query);
             var productId = queryStrings.Get("productId");
 
             try
@@ -145,6 +144,9 @@ namespace WinStore.DesktopExtension
                 return DesktopExtensionMethods.LaunchAmazonStoreAppStatic(amazonUri);
             }
 
+            // This app will restart when installation requests a reboot.. wait for install event to finish/cancel
+            emulatorInstall.StatusChanged += AppInstallManager_StatusChanged;
+
             try
             {
                 // Restart failures show the product page instead of waiting on an event that would
@@ -159,9 +161,6 @@ namespace WinStore.DesktopExtension
             }
 
             Log.LogInformation($"Restarting app install item for productId: {productId}");
-
-            // This app will restart when installation requests a reboot.. wait for install event to finish/cancel
-            emulatorInstall.StatusChanged += AppInstallManager_StatusChanged;
 
             // In this thread, OK to block until signaled or timeout
             if (!await _installationCompletedMutex.WaitAsync(180000))

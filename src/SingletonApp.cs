@@ -34,7 +34,7 @@ namespace WinStore.DesktopExtension
                     {
                         _desktopExtensionContext.StartAppService();
                     }
-                });
+                }) { IsBackground = true };
 
                 _threadRef.Start();
 

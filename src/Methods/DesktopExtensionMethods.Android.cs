@@ -69,7 +69,7 @@ public sealed partial class DesktopExtensionMethods
 
     public static int DismEnableVMPStatic(bool mustSelfElevate)
     {
-        Process p = new();
+        using Process p = new();
         p.StartInfo.Arguments = "/Online /Enable-Feature /FeatureName:VirtualMachinePlatform /Quiet /NoRestart";
         p.StartInfo.FileName = "dism.exe";
         p.StartInfo.CreateNoWindow = true;
@@ -121,7 +121,7 @@ public sealed partial class DesktopExtensionMethods
     {
         try
         {
-            using var regkey = (uselocalMachineRegistry ? Registry.LocalMachine : Registry.CurrentUser).OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Store\\AndroidPendingReboot", writable: true);
+            using var regkey = (uselocalMachineRegistry ? Registry.LocalMachine : Registry.CurrentUser).OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Store\\AndroidPendingReboot");
             bool checkResult = (regkey is not null);
             Log.LogInformation($@"AndroidPendingReboot: {checkResult}");
             return Task.FromResult(checkResult);
@@ -283,7 +283,7 @@ public sealed partial class DesktopExtensionMethods
                 bool isBlocked = unsupportedCPURegexStrings?.Any(reg => new Regex(reg).IsMatch(cpuName)) ?? false;
                 if (isBlocked)
                 {
-                    Asimov.AndroidCompatibilityMetrics((int)AndroidCompatibilityConditions.CpuL3CacheSizeValid, false, 0);
+                    Asimov.AndroidCompatibilityMetrics((int)AndroidCompatibilityConditions.CpuSupported, false, 0);
                     return false;
                 }
             }

@@ -35,7 +35,7 @@ public sealed partial class DesktopExtensionMethods : AppServiceComponent, IDesk
         // The RunAs verb only succeeds if its target is placed in a place
         // where user has full control access automatically.
         string tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileName(path));
-        File.Copy(path, tempFilePath);
+        File.Copy(path, tempFilePath, overwrite: true);
 
         Process? proc = null;
         try
