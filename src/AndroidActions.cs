@@ -29,7 +29,7 @@ namespace WinStore.DesktopExtension
         /// Starts at zero so a waiter blocks until the status handler releases it on a Completed
         /// state.
         /// </summary>
-        readonly SemaphoreSlim _installationCompletedMutex = new SemaphoreSlim(0);
+        readonly SemaphoreSlim _installationCompletedSemaphore = new SemaphoreSlim(0);
 
         /// <summary>
         /// Completes the install of the Android if WSA was finished installing via DISM.
@@ -145,7 +145,7 @@ namespace WinStore.DesktopExtension
             }
 
             // This app will restart when installation requests a reboot.. wait for install event to finish/cancel
-            emulatorInstall.StatusChanged += AppInstallManager_StatusChanged;
+            emulatorInstall.StatusChanged += AppInstallItem_StatusChanged;
 
             try
             {
@@ -163,7 +163,7 @@ namespace WinStore.DesktopExtension
             Log.LogInformation($"Restarting app install item for productId: {productId}");
 
             // In this thread, OK to block until signaled or timeout
-            if (!await _installationCompletedMutex.WaitAsync(180000))
+            if (!await _installationCompletedSemaphore.WaitAsync(180000))
             {
                 Log.LogWarning($"Time-out waiting for app install item status change for productId: {productId}");
                 await Launcher.LaunchUriAsync(new Uri($"ms-windows-store://pdp/?productid={productId}"));
@@ -177,7 +177,7 @@ namespace WinStore.DesktopExtension
         /// A staged item that drops back to ReadyToDownload is restarted, so the install can go
         /// through several restarts before it reaches Completed.
         /// </summary>
-        void AppInstallManager_StatusChanged(AppInstallItem installer, object args)
+        void AppInstallItem_StatusChanged(AppInstallItem installer, object args)
         {
             var status = installer.GetCurrentStatus();
 
@@ -191,8 +191,8 @@ namespace WinStore.DesktopExtension
                 case AppInstallState.Completed:
                     // Unsubscribes before releasing so a later Completed event cannot release the
                     // semaphore again.
-                    installer.StatusChanged -= AppInstallManager_StatusChanged;
-                    _installationCompletedMutex.Release();
+                    installer.StatusChanged -= AppInstallItem_StatusChanged;
+                    _installationCompletedSemaphore.Release();
                     break;
             }
         }

@@ -9,11 +9,11 @@ namespace WinStore.DesktopExtension
         /// Named, system-wide semaphore starting at zero; a second launch releases it to ask the
         /// first instance to reconnect.
         /// </summary>
-        static Semaphore _startAppServiceMutex = new Semaphore(0, 1, "17071b6d-6fc5-4827-896c-4d38880f7ae0");
+        static Semaphore _startAppServiceSemaphore = new Semaphore(0, 1, "17071b6d-6fc5-4827-896c-4d38880f7ae0");
         /// <summary>
         /// Named mutex so only the first process becomes the running instance.
         /// </summary>
-        static Mutex _singletonMutexSingleton = new Mutex(false, "7398bb04-cedc-44a8-a114-fa5e265e72bc");
+        static Mutex _singletonMutex = new Mutex(false, "7398bb04-cedc-44a8-a114-fa5e265e72bc");
         static DesktopExtensionContext _desktopExtensionContext;
         static Thread _threadRef;
 
@@ -21,7 +21,7 @@ namespace WinStore.DesktopExtension
         {
             // The instance that gets the mutex hosts the service; any other instance only signals
             // and returns.
-            if (_singletonMutexSingleton.WaitOne(0, true))
+            if (_singletonMutex.WaitOne(0, true))
             {
                 _desktopExtensionContext = new DesktopExtensionContext();
                 _desktopExtensionContext.StartAppService();
@@ -30,7 +30,7 @@ namespace WinStore.DesktopExtension
                 {
                     // Each signal from a later launch starts the app service again on the existing
                     // context.
-                    while (_startAppServiceMutex.WaitOne(Timeout.Infinite))
+                    while (_startAppServiceSemaphore.WaitOne(Timeout.Infinite))
                     {
                         _desktopExtensionContext.StartAppService();
                     }
@@ -47,7 +47,7 @@ namespace WinStore.DesktopExtension
             {
                 // Release throws if the count is already 1, meaning a signal is still waiting to
                 // be consumed.
-                _startAppServiceMutex.Release();
+                _startAppServiceSemaphore.Release();
             }
         }
     }
