@@ -100,7 +100,7 @@ namespace WinStore.DesktopExtension
             // productId comes from the URI's query; without it the fallback page URI gets an empty
             // product id.
             var queryStrings = HttpUtility.ParseQueryString(new Uri(amazonUri).Query);
-            var productId = queryStrings.Get("productId");
+            var productId = queryStrings.Get(StringConstant.ProductIdKey);
 
             try
             {

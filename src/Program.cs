@@ -20,9 +20,9 @@ namespace WinStore.DesktopExtension
             // Only an absolute URI with the ms-windows-store-deskext scheme as the first argument
             // takes the Android path.
             if (args != null && args.Length > 0 && Uri.TryCreate(args[0], UriKind.Absolute, out var uriResult)
-                && uriResult.Scheme == "ms-windows-store-deskext")
+                && uriResult.Scheme == StringConstant.DeepLinkScheme)
             {
-                if (Compare(uriResult.Host, "completeAndroidInstall", true) == 0)
+                if (Compare(uriResult.Host, StringConstant.CompleteAndroidInstallKey, true) == 0)
                 {
                     // Blocks on the result; ManageCompleteAndroidAsync terminates the process
                     // itself, so the code below does not run on this path.
@@ -70,7 +70,7 @@ namespace WinStore.DesktopExtension
         {
             if (args != null)
             {
-                if (args.Contains("/dismEnableVMP"))
+                if (args.Contains("/" + StringConstant.DismEnableVMPKey))
                 {
                     // Call DISM to enable VMP operation.
                     var result = -1;
@@ -84,7 +84,7 @@ namespace WinStore.DesktopExtension
                     Exit(result);
                     return true;
                 }
-                else if (args.Contains("/prepareMiniPDP"))
+                else if (args.Contains("/" + StringConstant.PrepareMiniPDPKey))
                 {
                     // Get our HWND
                     var hwnd = GetHwndOfMainWindow();

@@ -10,7 +10,7 @@ namespace WinStore.DesktopExtension
         /// <summary>
         /// Deep links using this scheme carry the keys below as parameters.
         /// </summary>
-        public const string DeepLinkSchema = "ms-windows-store-deskext";
+        public const string DeepLinkScheme = "ms-windows-store-deskext";
 
         /// <summary>
         /// Lets a deep link bypass the single-instance check.
