@@ -28,13 +28,6 @@ namespace Windows.ApplicationModel
 
         public string DisplayName { get; }
     }
-
-    /// <summary>
-    /// Only aliased by src/, so it has no members here.
-    /// </summary>
-    public enum PackageType
-    {
-    }
 }
 
 namespace Windows.Management.Deployment

@@ -13,7 +13,6 @@ using WinStore.Services.Instrumentation;
 using WinStore.DesktopExtension.Utils;
 using WinStore.Interop.SystemInformation;
 using WinStore.Interop.WindowManagement;
-using WindowsPackageType = Windows.ApplicationModel.PackageType;
 
 namespace WinStore.DesktopExtension.Methods;
 
@@ -380,7 +379,7 @@ public sealed partial class DesktopExtensionMethods
             Asimov.AndroidCompatibilityMetrics((int)AndroidCompatibilityConditions.SsdDetected, false, 0);
             return false;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             throw;
         }

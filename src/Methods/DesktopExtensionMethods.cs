@@ -99,6 +99,6 @@ public sealed partial class DesktopExtensionMethods : AppServiceComponent, IDesk
 
     public async Task<long> FindWindowsAsync(string windowTitle, bool useContains, string className)
     {
-        return ((IntPtr)WindowManager.FindWindow(windowTitle, useContains, className)).ToInt64();
+        return WindowManager.FindWindow(windowTitle, useContains, className).ToInt64();
     }
 }
